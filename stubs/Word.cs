@@ -169,7 +169,7 @@ namespace Microsoft.Office.Interop.Word
             if (e is W.Text) Text.Append(e.InnerText);
             else if (e is W.TabChar) Text.Append('\t');
             else if (br != null && br.Type?.Value == W.BreakValues.Page) Breaks.Add(Text.Length);
-            else if (br != null) Text.Append('\v');
+            else if (br != null && br.Type == null) Text.Append('\v');
             foreach (var child in e.ChildElements) Walk(child);
             if (p != null)
             {

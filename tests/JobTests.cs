@@ -128,7 +128,6 @@ public class JobTests : IDisposable
     [Fact]
     public void ApplyUpdatesDeletesAndAddsOnlyWhenEveryRowMatches()
     {
-        OfficeOperate.blNewLine = true;
         string path = Protocol.Make(Path.Combine(dir, "p.docx"));
         byte[] before = File.ReadAllBytes(path);
         string msg = string.Empty;
