@@ -215,7 +215,7 @@ namespace Microsoft.Office.Interop.Word
         }
 
         public Find Find => find ?? (find = new Find(this));
-        public ListFormat ListFormat => new ListFormat { ListString = doc.ListString(Layout().ParaAt(Start)) };
+        public ListFormat ListFormat => new ListFormat { ListString = doc.ListString(Para) };
 
         public Paragraphs Paragraphs
         {

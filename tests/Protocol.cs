@@ -19,7 +19,7 @@ static class Protocol
                 new AbstractNum(Level(0, "%1"), Level(1, "%1.%2")) { AbstractNumberId = 0 },
                 new NumberingInstance(new AbstractNumId { Val = 0 }) { NumberID = 1 });
             var header = main.AddNewPart<HeaderPart>();
-            header.Header = new Header(new Table(new TableRow(Cell("Study X"), Cell("Protocol"), Cell("Version 2.0"), Cell("2026年3月4日"))), new Paragraph());
+            header.Header = new Header(new Table(new TableProperties(), new TableGrid(), new TableRow(Cell("Study X"), Cell("Protocol"), Cell("Version 2.0"), Cell("2026年3月4日"))), new Paragraph());
             main.Document = new Document(new Body(
                 Para("Heading1", "Introduction"),
                 Para("Heading2", "Background"),
