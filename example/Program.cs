@@ -32,8 +32,6 @@ static class Program
                 OfficeOperate.SaveToWord(args[5], args[6], rows, ref msg);
             done = rows.Count + " rows applied to " + args[5];
         }
-        // The library's log pointed Console.Out at its own writer and disposed it.
-        Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
         if (!string.Empty.Equals(msg))
         {
             Console.Error.WriteLine(msg);

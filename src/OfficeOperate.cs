@@ -108,7 +108,7 @@ namespace ReadWordContents
             // 默认为false 
             objApp.Visible = false;
             //创建Word文档 
-            Microsoft.Office.Interop.Word.Document objDoc = new Microsoft.Office.Interop.Word.Document();
+            Microsoft.Office.Interop.Word.Document objDoc = null;
             // Errors only set msg. The list returned still holds every control read before the
             // failure.
             try
@@ -163,7 +163,7 @@ namespace ReadWordContents
                     ls.Add(c);
                 }
 
-                strOutput2ExcelInfo = new string[] { string.Empty, string.Empty, System.DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") };
+                strOutput2ExcelInfo = new string[] { string.Empty, string.Empty, System.DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) };
                 // Header text is split on paragraph marks and Word cell-end marks. Runs of these
                 // collapse, so empty table cells do not shift the fields. At least four pieces are
                 // needed before the third and fourth are taken.
@@ -189,8 +189,10 @@ namespace ReadWordContents
             {
                 object saveChanges = false;
                 // The document was opened read-only, and closing discards any changes. The Word
-                // instance is always shut down, even after an error.
-                objDoc.Close(ref saveChanges, ref missing, ref missing);
+                // instance is always shut down, even after an error, and a document that failed to
+                // open has nothing to close.
+                if (objDoc != null)
+                    objDoc.Close(ref saveChanges, ref missing, ref missing);
                 objApp.Quit(ref saveChanges, ref missing, ref missing);
             }
 
@@ -564,10 +566,13 @@ namespace ReadWordContents
                             flg.Add(oldName);
 
                             // Deletes the unused template rows from the next free row down to row
-                            // 200, so a sheet written past row 200 keeps no blank template rows.
-                            Microsoft.Office.Interop.Excel.Range rgTarget = exlSheet.Range[DetailRowSt.ToString() + ":200", Type.Missing];
-                            rgTarget.Delete(Microsoft.Office.Interop.Excel.XlDeleteShiftDirection.xlShiftUp);
-                            Marshal.ReleaseComObject(rgTarget);
+                            // 200. A sheet written past row 200 has none left, and its rows stay.
+                            if (DetailRowSt <= 200)
+                            {
+                                Microsoft.Office.Interop.Excel.Range rgTarget = exlSheet.Range[DetailRowSt.ToString() + ":200", Type.Missing];
+                                rgTarget.Delete(Microsoft.Office.Interop.Excel.XlDeleteShiftDirection.xlShiftUp);
+                                Marshal.ReleaseComObject(rgTarget);
+                            }
                             // Zoom must be false for FitToPagesTall and FitToPagesWide to take
                             // effect, which fits each sheet onto one printed page.
                             exlSheet.PageSetup.Zoom = false;//サイズ設定 zoom
@@ -605,9 +610,12 @@ namespace ReadWordContents
                 {
                     flg.Add(oldName);
                 }
-                Microsoft.Office.Interop.Excel.Range rgTarget2 = exlSheet.Range[DetailRowSt.ToString() + ":200", Type.Missing];
-                rgTarget2.Delete(Microsoft.Office.Interop.Excel.XlDeleteShiftDirection.xlShiftUp);
-                Marshal.ReleaseComObject(rgTarget2);
+                if (DetailRowSt <= 200)
+                {
+                    Microsoft.Office.Interop.Excel.Range rgTarget2 = exlSheet.Range[DetailRowSt.ToString() + ":200", Type.Missing];
+                    rgTarget2.Delete(Microsoft.Office.Interop.Excel.XlDeleteShiftDirection.xlShiftUp);
+                    Marshal.ReleaseComObject(rgTarget2);
+                }
                 exlSheet.PageSetup.Zoom = false;//サイズ設定 zoom
                 // 一枚写る
                 exlSheet.PageSetup.FitToPagesTall = 1;
@@ -687,8 +695,10 @@ namespace ReadWordContents
                 blFileCheck = true;
             }
 
+            TextWriter stdOut = System.Console.Out;
             StreamWriter srOut = new StreamWriter(filePath, true, Encoding.GetEncoding("Shift_JIS")); ;
-            // Console output goes to the log file until the writer is disposed.
+            // Console output goes to the log file until the writer is disposed, then back to where
+            // it went before.
             System.Console.SetOut(srOut);
 
             if (!blFileCheck)
@@ -720,6 +730,7 @@ namespace ReadWordContents
             Console.WriteLine(hostname + "," + ipadrs + "," + datetime + "," + protocol + "," + protocolcreatedate + "," + dealType + "," + outmethod + "," + language);
 
             srOut.Dispose();
+            System.Console.SetOut(stdOut);
         }
 
         /// <summary>
@@ -839,7 +850,7 @@ namespace ReadWordContents
             // 默认为false 
             objApp.Visible = false;
             //创建Word文档 
-            Microsoft.Office.Interop.Word.Document objDoc = new Microsoft.Office.Interop.Word.Document();
+            Microsoft.Office.Interop.Word.Document objDoc = null;
             try
             {
                 // 打开模板
@@ -969,15 +980,16 @@ namespace ReadWordContents
                     }
                 }
 
-                if (string.Empty.Equals(msg))
+                if (string.Empty.Equals(msg) && !string.Empty.Equals(filePath))
                 {
-                    // Saved only when there are no errors. The close in finally discards any
-                    // changes, so a run that failed validation leaves the file unchanged.
+                    // Saved only when there are no errors and the document has a file, since Word
+                    // would ask for a name. The close in finally discards any changes, so a run
+                    // that failed validation leaves the file unchanged.
                     objDoc.Save();
                 }
 
                 // 取得
-                strOutput2ExcelInfo = new string[] { string.Empty, string.Empty, System.DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") };
+                strOutput2ExcelInfo = new string[] { string.Empty, string.Empty, System.DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) };
                 if (objDoc.Sections.First.Headers[WdHeaderFooterIndex.wdHeaderFooterPrimary].Exists)
                 {
                     foreach (Microsoft.Office.Interop.Word.HeaderFooter header in objDoc.Sections.First.Headers)
@@ -991,7 +1003,9 @@ namespace ReadWordContents
                         }
                     }
                 }
-                OutputLog(Directory.GetCurrentDirectory() + @"\" + logFileName, "更新");
+                // Logged only when the document was saved.
+                if (string.Empty.Equals(msg) && !string.Empty.Equals(filePath))
+                    OutputLog(Directory.GetCurrentDirectory() + @"\" + logFileName, "更新");
             }
             catch (Exception e)
             {
@@ -1000,7 +1014,8 @@ namespace ReadWordContents
             finally
             {
                 object saveChanges = false;
-                objDoc.Close(ref saveChanges, ref missing, ref missing);
+                if (objDoc != null)
+                    objDoc.Close(ref saveChanges, ref missing, ref missing);
                 objApp.Quit(ref saveChanges, ref missing, ref missing);
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -15,7 +16,6 @@ using Xunit;
 /// </summary>
 public class JobTests : IDisposable
 {
-    readonly TextWriter output = Console.Out;
     readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
     public JobTests()
@@ -29,8 +29,6 @@ public class JobTests : IDisposable
 
     public void Dispose()
     {
-        // OutputLog leaves Console.Out on the log writer it disposed.
-        Console.SetOut(output);
         Directory.Delete(dir, true);
     }
 
@@ -78,12 +76,32 @@ public class JobTests : IDisposable
         var log = File.ReadAllLines("test.log", Encoding.GetEncoding("Shift_JIS"));
         Assert.Equal(2, log.Length);
         Assert.EndsWith(",Version 2.0,2026年3月4日,出力,通常,Japanese", log[1]);
+        // The log gives the console back.
+        Console.Out.Flush();
+
+        // A sheet written past row 200 keeps all its rows.
+        string msg = string.Empty;
+        OfficeOperate.SaveAsExcle(dir, OfficeOperate.GetDictonaryForSaveToExcel(Enumerable.Range(0, 199)
+            .Select(i => Row("R" + i.ToString("000"), null, "AE.V" + i, "")).ToList()), ref msg);
+        using (var book = new XLWorkbook(Path.Combine(dir, "list.xlsx")))
+            Assert.Equal("V198", book.Worksheet("AE").Cell(200, 3).GetString());
     }
 
     [Fact]
     public void ExportInEnglishEdcModeJoinsParagraphsAndLeavesTitlesOut()
     {
-        using (var book = Export(true, false))
+        // A culture whose date separator is not a slash.
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Export(true, false).Dispose();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+        using (var book = new XLWorkbook(Path.Combine(dir, "list.xlsx")))
         {
             Assert.Equal(new[] { "DM", "AE", "Common" }, book.Worksheets.Select(s => s.Name));
             Assert.Equal("HeadacheNausea", Row(book, "AE")[5]);
@@ -150,6 +168,11 @@ public class JobTests : IDisposable
         Assert.Equal("T8：タイトルで紐付かない", msg);
         Assert.Equal(before, File.ReadAllBytes(path));
         Assert.False(File.Exists(Path.Combine(dir, "q.bak")));
+
+        // With no file, a new document is made and not saved.
+        msg = string.Empty;
+        OfficeOperate.SaveToWord("", "", new List<OfficeOperate.Contents> { Row("T9", "1", "AE", "x") }, ref msg);
+        Assert.Equal("", msg);
     }
 
     [Fact]
