@@ -140,14 +140,13 @@ namespace ReadWordContents
                 foreach (Microsoft.Office.Interop.Word.ContentControl cc in objDoc.ContentControls)
                 {
                     OfficeOperate.Contents c = new OfficeOperate.Contents();
-                    c.Title = (string)cc.Title;
-                    c.Tag = (string)cc.Tag;
-                    dynamic item = cc.Range;
+                    c.Title = cc.Title;
+                    c.Tag = cc.Tag;
                     // Uses the page number at the end of the control's range, so a control
                     // spanning a page break reports its last page.
-                    c.Page = (string)item.Information[Microsoft.Office.Interop.Word.WdInformation.wdActiveEndAdjustedPageNumber].ToString();
+                    c.Page = cc.Range.Information[Microsoft.Office.Interop.Word.WdInformation.wdActiveEndAdjustedPageNumber].ToString();
                     
-                    string content = (string)cc.Range.Text;
+                    string content = cc.Range.Text;
 
                     // Normal mode keeps Word paragraph marks as CRLF line breaks in the cell. EDC
                     // mode removes them, joining the paragraphs.
@@ -696,7 +695,7 @@ namespace ReadWordContents
             }
 
             TextWriter stdOut = System.Console.Out;
-            StreamWriter srOut = new StreamWriter(filePath, true, Encoding.GetEncoding("Shift_JIS")); ;
+            StreamWriter srOut = new StreamWriter(filePath, true, Encoding.GetEncoding("Shift_JIS"));
             // Console output goes to the log file until the writer is disposed, then back to where
             // it went before.
             System.Console.SetOut(srOut);
@@ -842,7 +841,6 @@ namespace ReadWordContents
         {
             object missing = System.Reflection.Missing.Value;
 
-            List<OfficeOperate.Contents> ls = new List<Contents>();
             // 创建Word 应用程序变量
             Microsoft.Office.Interop.Word.Application objApp = new Microsoft.Office.Interop.Word.Application();
             // Word是否可见 
