@@ -170,11 +170,11 @@ namespace ReadWordContents
                 {
                     foreach (Microsoft.Office.Interop.Word.HeaderFooter header in objDoc.Sections.First.Headers)
                     {
-                        string[] aaa = Regex.Split(header.Range.Text, "[\\r\\a]+");
-                        if (aaa.Length > 3)// 最終行は改行コード
+                        string[] headerFields = Regex.Split(header.Range.Text, "[\\r\\a]+");
+                        if (headerFields.Length > 3)// 最終行は改行コード
                         {
-                            strOutput2ExcelInfo[0] = aaa[2];
-                            strOutput2ExcelInfo[1] = aaa[3];
+                            strOutput2ExcelInfo[0] = headerFields[2];
+                            strOutput2ExcelInfo[1] = headerFields[3];
                             break;
                         }
                     }
@@ -244,25 +244,25 @@ namespace ReadWordContents
         {
             // Find searches by paragraph format only, with empty text, so each hit is one
             // paragraph at the requested outline level.
-            Microsoft.Office.Interop.Word.Range Range = wordDoc.Content;
+            Microsoft.Office.Interop.Word.Range range = wordDoc.Content;
 
             int lastPos = -1;
-            Range.Find.ParagraphFormat.OutlineLevel = lvl;
-            while (Range.Find.Execute(string.Empty, Format: true))
+            range.Find.ParagraphFormat.OutlineLevel = lvl;
+            while (range.Find.Execute(string.Empty, Format: true))
             {
                 // If Find returns the same start as last time, the range has stopped advancing.
                 // The break prevents an endless loop and a duplicate-key Add.
-                if (Range.Start == lastPos) break;
-                lastPos = Range.Start;
+                if (range.Start == lastPos) break;
+                lastPos = range.Start;
 
                 //the list item text - e.g., "Chapter 1" or "1.1.1.4 Section_Heading_text"// ListFormat.ListString
                 //you can then get a reference to the next paragraph and get more details such as the page number etc.// Paragraphs[1].Range.Page(text)
-                dic_lvl.Add(lastPos, new KeyValuePair<string, string>(Range.ListFormat.ListString, Range.Paragraphs[1].Range.Text.TrimEnd()));
+                dic_lvl.Add(lastPos, new KeyValuePair<string, string>(range.ListFormat.ListString, range.Paragraphs[1].Range.Text.TrimEnd()));
                 // Moves the start past the found paragraph so the next search begins after it. The
                 // outline-level filter is set again afterward so the next Execute searches with
                 // the same criterion.
-                Range.MoveStart(WdUnits.wdParagraph, 1);
-                Range.Find.ParagraphFormat.OutlineLevel = lvl;
+                range.MoveStart(WdUnits.wdParagraph, 1);
+                range.Find.ParagraphFormat.OutlineLevel = lvl;
             }
         }
 
@@ -376,7 +376,7 @@ namespace ReadWordContents
             // sheet AE, columns 1–2 "AE", column 3 "AETERM", column 4 "Yes" and column 5 "Note".
             // GetExcelContents rebuilds the same form from those columns.
             ContentsForExcel cfe;
-            Dictionary<String, ContentsForExcel> dtix = new Dictionary<string, ContentsForExcel>();
+            Dictionary<String, ContentsForExcel> dic = new Dictionary<string, ContentsForExcel>();
             int idx = 0; // 並替え用に見出しに番号を付ける
             string key = string.Empty; // 見出し
 
@@ -477,11 +477,11 @@ namespace ReadWordContents
                 }
                 // Keyed by Title. A repeated title throws ArgumentException and aborts the whole
                 // conversion.
-                dtix.Add(contentsList[i].Title, cfe);
+                dic.Add(contentsList[i].Title, cfe);
             }
 
             // 並替え（sht_nm,Title）
-            return dtix.OrderBy(o => o.Value.sht_nm).ThenBy(p => p.Key).ToDictionary(o => o.Key, o => o.Value);
+            return dic.OrderBy(o => o.Value.sht_nm).ThenBy(p => p.Key).ToDictionary(o => o.Key, o => o.Value);
         }
 
         /// <summary>
@@ -554,7 +554,7 @@ namespace ReadWordContents
                 Microsoft.Office.Interop.Excel.Worksheet exlSheet = (Microsoft.Office.Interop.Excel.Worksheet)book.ActiveSheet;
                 //行REC
                 int DetailRowSt = 2;
-                List<String> flg = new List<String>();
+                List<String> usedSheets = new List<String>();
                 foreach (ContentsForExcel cfe in dic.Values)
                 {
                     // 名称チェック
@@ -562,7 +562,7 @@ namespace ReadWordContents
                     {
                         if (!string.Empty.Equals(oldName))
                         {
-                            flg.Add(oldName);
+                            usedSheets.Add(oldName);
 
                             // Deletes the unused template rows from the next free row down to row
                             // 200. A sheet written past row 200 has none left, and its rows stay.
@@ -605,9 +605,9 @@ namespace ReadWordContents
                 }
                 // The last sheet is not finished inside the loop, so it is recorded and trimmed
                 // here.
-                if (!flg.Contains(oldName))
+                if (!usedSheets.Contains(oldName))
                 {
-                    flg.Add(oldName);
+                    usedSheets.Add(oldName);
                 }
                 if (DetailRowSt <= 200)
                 {
@@ -626,10 +626,10 @@ namespace ReadWordContents
                     // Turns a "Y年M月D日" header date into zero-padded MM/DD/YYYY for English output.
                     // A date with fewer than three parts is kept as it is after the replacements.
                     dealDt = dealDt.Replace("年", "/").Replace("月", "/").Replace("日", "");
-                    string[] dxxx = dealDt.Split('/');
-                    if (dxxx.Length > 2)
+                    string[] dateParts = dealDt.Split('/');
+                    if (dateParts.Length > 2)
                     {
-                        dealDt = dxxx[1].PadLeft(2, '0') + "/" + dxxx[2].PadLeft(2, '0') + "/" + dxxx[0].PadLeft(4, '0');
+                        dealDt = dateParts[1].PadLeft(2, '0') + "/" + dateParts[2].PadLeft(2, '0') + "/" + dateParts[0].PadLeft(4, '0');
                     }
                 }
                 string outDt = blEnglish ? DateTime.ParseExact(strOutput2ExcelInfo[2], "yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture).ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) : strOutput2ExcelInfo[2];
@@ -641,7 +641,7 @@ namespace ReadWordContents
                     excel.DisplayAlerts = false;
                     // Template sheets that received no rows are removed, and the kept sheets get
                     // the protocol and timestamp header.
-                    if (!flg.Contains(sheet.Name))
+                    if (!usedSheets.Contains(sheet.Name))
                     {
                         sheet.Delete();
                     }
@@ -751,11 +751,11 @@ namespace ReadWordContents
                                             missing, missing, missing, missing, missing, true, missing, missing, missing, missing, missing);
 
                 //行REC
-                String str1 = string.Empty;
-                String str2 = string.Empty;
-                String str3 = string.Empty;
-                String str4 = string.Empty;
-                List<String> flg = new List<String>();
+                String tagName = string.Empty;
+                String flag = string.Empty;
+                String tagValue = string.Empty;
+                String tagNote = string.Empty;
+                List<String> titles = new List<String>();
                 string errMsg = string.Empty;
                 foreach (Worksheet sheet in book.Worksheets)
                 {
@@ -765,8 +765,8 @@ namespace ReadWordContents
                     {
                         // Column 14 is the action flag. Rows where it is blank are ignored, and
                         // SaveToWord treats "1" as add, "2" as update and "9" as delete.
-                        str2 = sheet.Cells[DetailRowSt, 14].Text.ToString().Trim();
-                        if (!string.Empty.Equals(str2))
+                        flag = sheet.Cells[DetailRowSt, 14].Text.ToString().Trim();
+                        if (!string.Empty.Equals(flag))
                         {
                             // Domainチェック
                             if (!sheet.Cells[DetailRowSt, 1].Text.ToString().Trim().Equals(sheet.Cells[DetailRowSt, 2].Text.ToString().Trim()))
@@ -784,26 +784,26 @@ namespace ReadWordContents
                             {
                                 // Titles must be unique across all sheets, since SaveToWord
                                 // matches controls by title.
-                                if (flg.Contains(sheet.Cells[DetailRowSt, 13].Text.ToString().Trim()))
+                                if (titles.Contains(sheet.Cells[DetailRowSt, 13].Text.ToString().Trim()))
                                 {
                                     errMsg = sheet.Name + "シートの" + DetailRowSt + "行目：タイトルが重複している";
                                     msg = string.Empty.Equals(msg) ? errMsg : msg + "\r\n" + errMsg;
                                 }
                                 else
                                 {
-                                    flg.Add(sheet.Cells[DetailRowSt, 13].Text.ToString().Trim());
+                                    titles.Add(sheet.Cells[DetailRowSt, 13].Text.ToString().Trim());
                                 }
                             }
                             // Tag組み立て
-                            str4 = string.Empty.Equals(sheet.Cells[DetailRowSt, 5].Text.ToString().Trim()) ? "" : "(" + sheet.Cells[DetailRowSt, 5].Text.ToString().Trim() + ")";
-                            str3 = string.Empty.Equals(sheet.Cells[DetailRowSt, 4].Text.ToString().Trim()) ? "" : "=" + sheet.Cells[DetailRowSt, 4].Text.ToString().Trim();
-                            str1 = string.Empty.Equals(sheet.Cells[DetailRowSt, 3].Text.ToString().Trim()) ? "" : "." + sheet.Cells[DetailRowSt, 3].Text.ToString().Trim();
-                            str1 = sheet.Cells[DetailRowSt, 2].Text.ToString().Trim() + str1;
+                            tagNote = string.Empty.Equals(sheet.Cells[DetailRowSt, 5].Text.ToString().Trim()) ? "" : "(" + sheet.Cells[DetailRowSt, 5].Text.ToString().Trim() + ")";
+                            tagValue = string.Empty.Equals(sheet.Cells[DetailRowSt, 4].Text.ToString().Trim()) ? "" : "=" + sheet.Cells[DetailRowSt, 4].Text.ToString().Trim();
+                            tagName = string.Empty.Equals(sheet.Cells[DetailRowSt, 3].Text.ToString().Trim()) ? "" : "." + sheet.Cells[DetailRowSt, 3].Text.ToString().Trim();
+                            tagName = sheet.Cells[DetailRowSt, 2].Text.ToString().Trim() + tagName;
 
                             OfficeOperate.Contents c = new OfficeOperate.Contents();
                             c.Title = sheet.Cells[DetailRowSt, 13].Text.ToString().Trim();
-                            c.Tag = str1 + str3 + str4;
-                            c.flg = str2;
+                            c.Tag = tagName + tagValue + tagNote;
+                            c.flg = flag;
                             c.Content = sheet.Cells[DetailRowSt, 6].Text.ToString().Trim();
                             // Prefix naming the sheet and row, used in error messages from
                             // SaveToWord.
@@ -871,15 +871,15 @@ namespace ReadWordContents
                 List<OfficeOperate.Contents> addList = new List<Contents>();
                 List<OfficeOperate.Contents> updList = new List<Contents>();
                 string errMsg = string.Empty;
-                bool blPopMg = false;
+                bool blSkipAdd = false;
                 bool blCheck = false;
                 foreach (OfficeOperate.Contents cont in contentsList)
                 {
                     // Flag "1" starts in addList, and flags "2" and "9" start in updList. Flags
                     // "2" and "9" must match an existing control title, or an error is recorded.
-                    blPopMg = "1".Equals(cont.flg) ? false : true;
+                    blSkipAdd = "1".Equals(cont.flg) ? false : true;
                     blCheck = ("2".Equals(cont.flg) || "9".Equals(cont.flg)) ? false : true;
-                    if (!blPopMg)
+                    if (!blSkipAdd)
                     {
                         addList.Add(cont);
                     }
@@ -891,10 +891,10 @@ namespace ReadWordContents
                     {
                         if (cc.Title.Equals(cont.Title))
                         {
-                            // Finding the title flips blPopMg. A "1" row whose title already
+                            // Finding the title flips blSkipAdd. A "1" row whose title already
                             // exists is dropped from the additions without an error, while a
                             // matched "2" or "9" row just clears its error.
-                            blPopMg = !blPopMg;
+                            blSkipAdd = !blSkipAdd;
                             blCheck = true;
                             break;
                         }
@@ -904,7 +904,7 @@ namespace ReadWordContents
                         errMsg = cont.local + "タイトルで紐付かない";
                         msg = string.Empty.Equals(msg) ? errMsg : msg + "\r\n" + errMsg;
                     }
-                    if (blPopMg)
+                    if (blSkipAdd)
                     {
                         addList.Remove(cont);
                     }
@@ -959,12 +959,12 @@ namespace ReadWordContents
                         objDoc.Content.Paragraphs.Last.Range.InsertParagraphAfter();
                         objDoc.Content.Paragraphs.Last.Range.InsertBreak(ref page);
                     }
-                    bool blDel = true;
+                    bool blFirst = true;
                     foreach (OfficeOperate.Contents cont in addList)
                     {
                         // The first new control uses the current last paragraph, and each later
                         // one gets its own new paragraph.
-                        if (!blDel)
+                        if (!blFirst)
                         {
                             objDoc.Content.Paragraphs.Last.Range.InsertParagraphAfter();
                         }
@@ -974,7 +974,7 @@ namespace ReadWordContents
                         oCC.Tag = cont.Tag;
                         oCC.Range.Text = cont.Content;
                         oCC.Title = cont.Title;
-                        blDel = false;
+                        blFirst = false;
                     }
                 }
 
@@ -992,11 +992,11 @@ namespace ReadWordContents
                 {
                     foreach (Microsoft.Office.Interop.Word.HeaderFooter header in objDoc.Sections.First.Headers)
                     {
-                        string[] aaa = Regex.Split(header.Range.Text, "[\\r\\a]+");
-                        if (aaa.Length > 3)// 最終行は改行コード
+                        string[] headerFields = Regex.Split(header.Range.Text, "[\\r\\a]+");
+                        if (headerFields.Length > 3)// 最終行は改行コード
                         {
-                            strOutput2ExcelInfo[0] = aaa[2];
-                            strOutput2ExcelInfo[1] = aaa[3];
+                            strOutput2ExcelInfo[0] = headerFields[2];
+                            strOutput2ExcelInfo[1] = headerFields[3];
                             break;
                         }
                     }
