@@ -377,13 +377,11 @@ namespace ReadWordContents
             // GetExcelContents rebuilds the same form from those columns.
             ContentsForExcel cfe;
             Dictionary<String, ContentsForExcel> dic = new Dictionary<string, ContentsForExcel>();
-            int idx = 0; // 並替え用に見出しに番号を付ける
             string key = string.Empty; // 見出し
 
             for (int i = 0; i < contentsList.Count; i++)
             {
                 string[] strChildren;
-                idx++;
                 cfe = new ContentsForExcel();
                 key = contentsList[i].Tag;
                 // Full-width parentheses are changed to ASCII first, so both forms are split the
@@ -877,8 +875,8 @@ namespace ReadWordContents
                 {
                     // Flag "1" starts in addList, and flags "2" and "9" start in updList. Flags
                     // "2" and "9" must match an existing control title, or an error is recorded.
-                    blSkipAdd = "1".Equals(cont.flg) ? false : true;
-                    blCheck = ("2".Equals(cont.flg) || "9".Equals(cont.flg)) ? false : true;
+                    blSkipAdd = !"1".Equals(cont.flg);
+                    blCheck = !("2".Equals(cont.flg) || "9".Equals(cont.flg));
                     if (!blSkipAdd)
                     {
                         addList.Add(cont);
